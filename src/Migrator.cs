@@ -58,7 +58,7 @@ namespace MsiToK8sTenantMigrator
     }
 
     /// <summary>
-    /// Moves each named tenant by rewriting its organization, tenant and orchestrator-instance ids
+    /// Moves each named tenant by rewriting its organization, tenant and service-instance ids
     /// in the oms, location and audit databases to the source tenant's Key.
     /// </summary>
     public class Migrator
@@ -278,8 +278,8 @@ namespace MsiToK8sTenantMigrator
             }
             _logger.Debug("Tenant object retrived successfully from destination database");
 
-            // Only the first orchestrator instance of the tenant is found, and only that row's ids
-            // are rewritten.
+            // The tenant must have an orchestrator instance; every service instance of the tenant
+            // is rewritten.
             var omsOrchestrator = await _omsDbContext.TenantServiceInstance.FirstOrDefaultAsync((f) => f.TenantId.Equals(omsTenant.Id) && f.ServiceType.ToLower().Equals("orchestrator"));
             if (omsOrchestrator == null)
             {
@@ -297,16 +297,17 @@ namespace MsiToK8sTenantMigrator
                     // Migrate Tenant
                     _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[Organization] SET [Id] = {0} WHERE [Id] = {1};", newGuid, omsOrg.Id);
                     _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[OrganizationServiceInstance] SET [OrganizationId] = {0} WHERE [OrganizationId] = {1}", newGuid, omsOrg.Id);
+                    _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[OrganizationFile] SET [OrganizationId] = {0} WHERE [OrganizationId] = {1}", newGuid, omsOrg.Id);
                     // The tenant gets the same GUID as its organization, so after migration
                     // Organization.Id, Tenant.Id and Tenant.OrganizationId are all the source Key.
                     _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[Tenant] SET [Id] = {0}, [OrganizationId] = {1} WHERE [Id] = {2};", newGuid, newGuid, omsTenant.Id);
                     if (isTenantServiceInstanceAddOrgIdConstraint)
                     {
-                        _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0}, [OrganizationId] = {1} WHERE [Id] = {2}", newGuid, newGuid, omsOrchestrator.Id);
+                        _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0}, [OrganizationId] = {1} WHERE [TenantId] = {2}", newGuid, newGuid, omsTenant.Id);
                     }
                     else
                     {
-                        _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0} WHERE [Id] = {1}", newGuid, omsOrchestrator.Id);
+                        _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0} WHERE [TenantId] = {1}", newGuid, omsTenant.Id);
                     }
 
                     trans.Commit();
@@ -384,14 +385,15 @@ namespace MsiToK8sTenantMigrator
                 // already used by another row. Otherwise the reversal would move that row as well.
                 _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[Organization] SET [Id] = {0} WHERE [Id] = {1};", omsOrg.Id, key);
                 _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[OrganizationServiceInstance] SET [OrganizationId] = {0} WHERE [OrganizationId] = {1}", omsOrg.Id, key);
+                _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[OrganizationFile] SET [OrganizationId] = {0} WHERE [OrganizationId] = {1}", omsOrg.Id, key);
                 _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[Tenant] SET [Id] = {0}, [OrganizationId] = {1} WHERE [Id] = {2};", omsTenant.Id, omsOrg.Id, key);
                 if (isTenantServiceInstanceAddOrgIdConstraint)
                 {
-                    _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0}, [OrganizationId] = {1} WHERE [Id] = {2}", omsTenant.Id, omsOrg.Id, omsOrchInstance.Id);
+                    _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0}, [OrganizationId] = {1} WHERE [TenantId] = {2}", omsTenant.Id, omsOrg.Id, key);
                 }
                 else
                 {
-                    _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0} WHERE [Id] = {1}", omsTenant.Id, omsOrchInstance.Id);
+                    _omsDbContext.Database.ExecuteSqlRaw("UPDATE [oms].[TenantServiceInstance] SET [TenantId] = {0} WHERE [TenantId] = {1}", omsTenant.Id, key);
                 }
                 
                 trans.Commit();

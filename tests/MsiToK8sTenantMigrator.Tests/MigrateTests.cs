@@ -18,7 +18,7 @@ namespace MsiToK8sTenantMigrator.Tests
         static readonly string[] Alpha = { "10000000-0000-0000-0000-00000000000A", "20000000-0000-0000-0000-00000000000A", "AAAAAAAA-0000-0000-0000-00000000000A" };
         static readonly string[] Beta = { "10000000-0000-0000-0000-00000000000B", "20000000-0000-0000-0000-00000000000B", "BBBBBBBB-0000-0000-0000-00000000000B" };
         static readonly string[] Gamma = { "10000000-0000-0000-0000-00000000000C", "20000000-0000-0000-0000-00000000000C", "CCCCCCCC-0000-0000-0000-00000000000C" };
-        const string AlphaKept = "1111112 0000000", AlphaMoved = "0000000 1111112", BetaMoved = "0000000 1111111";
+        const string AlphaKept = "11112112 00000000", AlphaMoved = "00000000 11112112", BetaMoved = "00000000 11111111";
 
         readonly string _folder = Directory.CreateTempSubdirectory().FullName;
         readonly Server _server;
@@ -76,13 +76,14 @@ namespace MsiToK8sTenantMigrator.Tests
         }
 
         /// <summary>
-        /// Row counts at the tenant's old ids, then at its Key: oms Organization, OrganizationServiceInstance, Tenant,
-        /// TenantServiceInstance; location Organization, Tenant; adt AuditEvent.
+        /// Row counts at the tenant's old ids, then at its Key: oms Organization, OrganizationServiceInstance,
+        /// OrganizationFile, Tenant, TenantServiceInstance; location Organization, Tenant; adt AuditEvent.
         /// </summary>
         string State(string[] tenant)
         {
             string Ids(string organization, string id) => (string)Sql(
                 "SELECT (SELECT COUNT(*) FROM oms.Organization WHERE Id = @p0) || (SELECT COUNT(*) FROM oms.OrganizationServiceInstance WHERE OrganizationId = @p0)" +
+                " || (SELECT COUNT(*) FROM oms.OrganizationFile WHERE OrganizationId = @p0)" +
                 " || (SELECT COUNT(*) FROM oms.Tenant WHERE Id = @p1 AND OrganizationId = @p0) || (SELECT COUNT(*) FROM oms.TenantServiceInstance WHERE TenantId = @p1)" +
                 " || (SELECT COUNT(*) FROM location.Organization WHERE Id = @p0) || (SELECT COUNT(*) FROM location.Tenant WHERE Id = @p1 AND OrganizationId = @p0)" +
                 " || (SELECT COUNT(*) FROM adt.AuditEvent WHERE OrganizationId = @p0)", organization, id);
@@ -114,8 +115,8 @@ namespace MsiToK8sTenantMigrator.Tests
 
             Assert.Equal(AlphaMoved, State(Alpha));
             Assert.Equal(BetaMoved, State(Beta));
-            Assert.Equal(2L, Sql("SELECT COUNT(*) FROM oms.TenantServiceInstance WHERE OrganizationId IN (@p0, @p1)", Alpha[2], Beta[2]));
-            Assert.Equal("1111111 0000000", State(Gamma));
+            Assert.Equal(3L, Sql("SELECT COUNT(*) FROM oms.TenantServiceInstance WHERE OrganizationId IN (@p0, @p1)", Alpha[2], Beta[2]));
+            Assert.Equal("11111111 00000000", State(Gamma));
             Assert.Contains("Migration complete", Log());
 
             Assert.Null(Migrate("Alpha, Beta"));
