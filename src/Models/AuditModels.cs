@@ -20,7 +20,7 @@ namespace MsiToK8sTenantMigrator.Models
 
     #region MSI Table definition
     /// <summary>
-    /// The four history classes map same-named tables in separate schemas within one database and
+    /// The three history classes map same-named tables in separate schemas within one database and
     /// differ only by schema.
     /// </summary>
     [Table("__MigrationHistory", Schema = "adt")]
