@@ -143,9 +143,9 @@ namespace MsiToK8sTenantMigrator
         private async Task<bool> IsTenantServiceInstanceAddOrgIdConstraintAsync()
         {
             // SingleOrDefault throws when more than one migration id contains this text.
-            var omsOrchIDMigrateMigrationHistory = (await _omsDbContext.MigrationHistory.ToListAsync()).SingleOrDefault((s) => s.MigrationId.Contains("AddOrganizationIdToTenantServiceInstance", StringComparison.OrdinalIgnoreCase));
+            var omsOrgIdMigrateMigrationHistory = (await _omsDbContext.MigrationHistory.ToListAsync()).SingleOrDefault((s) => s.MigrationId.Contains("AddOrganizationIdToTenantServiceInstance", StringComparison.OrdinalIgnoreCase));
 
-            return omsOrchIDMigrateMigrationHistory != null;
+            return omsOrgIdMigrateMigrationHistory != null;
         }
 
         #region Validation
