@@ -335,7 +335,7 @@ namespace MsiToK8sTenantMigrator
                     _logger.Error("Migration failed. All data has been restored to original state", e);
                     // oms is already committed, so it is reverted by compensating updates. The
                     // location transaction is then rolled back normally.
-                    ManualRollback(newGuid, omsOrg, omsTenant, omsOrchestrator, isTenantServiceInstanceAddOrgIdConstraint);
+                    ManualRollback(newGuid, omsOrg, omsTenant, isTenantServiceInstanceAddOrgIdConstraint);
                     trans.Rollback();
                     throw new DbUpdateException("Migration failed. All data has been restored to original state", e);
                 }
@@ -357,7 +357,7 @@ namespace MsiToK8sTenantMigrator
                     _logger.Error("Migration failed. All data has been restored to original state", e);
                     // Both oms and location have committed here, so both are reverted by hand, and
                     // then the audit transaction is rolled back.
-                    ManualRollback(newGuid, omsOrg, omsTenant, omsOrchestrator, isTenantServiceInstanceAddOrgIdConstraint, true);
+                    ManualRollback(newGuid, omsOrg, omsTenant, isTenantServiceInstanceAddOrgIdConstraint, true);
                     trans.Rollback();
                     throw new DbUpdateException("Migration failed. All data has been restored to original state", e);
                 }
@@ -374,7 +374,6 @@ namespace MsiToK8sTenantMigrator
             Guid key,
             Organization omsOrg,
             Tenant omsTenant, 
-            TenantServiceInstance omsOrchInstance,
             bool isTenantServiceInstanceAddOrgIdConstraint,
             bool includeLsRollback = false)
         {
